@@ -40,7 +40,7 @@ namespace Keysight.ModularInstruments.Common.IO
     {
       if (mSocket != null && mSocket.Connected)
       {
-        Send(0, VisaSocketSession.VisaSocketCommands.Disconnect);
+        Send(0, VisaSocketSession.VisaSocketCommands.Exit);
         Thread.Sleep(100);
         mSocket.Close();
       }
@@ -136,7 +136,7 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         if (mSocket != null && mSocket.Connected)
         {
-          Send(0, VisaSocketSession.VisaSocketCommands.Disconnect);
+          Send(0, VisaSocketSession.VisaSocketCommands.Exit);
           mSocket.Close();
         }
         if (mResponseServerThread != null)
