@@ -58,6 +58,11 @@ namespace Keysight.ModularInstruments.Common.IO
       get { return mPacket; }
     }
 
+    public VisaSocketPacket Response
+    {
+      get { return mResponse; }
+    }
+
     public void Connect(string serverName, int serverPort)
     {
       lock (mIoResource)
@@ -251,7 +256,7 @@ namespace Keysight.ModularInstruments.Common.IO
               VisaSocketSession session;
               if (mSharedSessions.TryGetValue(mResponse.SessionID, out session))
               {
-                ThreadPool.QueueUserWorkItem(session.FireEventHandler, new object[] {handle, eventType, context});
+                ThreadPool.QueueUserWorkItem(session.FireEventHandler, new object[] {eventType, context, handle});
               }
             }
           }

@@ -407,7 +407,7 @@ namespace Keysight.ModularInstruments.Common.IO
             SlotNumberAddressSpace = slotNumberAddressSpace;
             SlotNumberRegisterAddress = slotNumberRegisterAddress;
             ServerName = serverName;
-            ServerPort = serverPort;
+            ServerPort = serverPort == 0 ? DEFAULT_SOCKET_PORT : serverPort;
             IsSimulated = false;
             // The session object itself is the lock for all I/O. Secondary sessions copy this
             // reference, so every session sharing one connection locks the same object, and one
@@ -498,6 +498,7 @@ namespace Keysight.ModularInstruments.Common.IO
             lock (mIoResource)
             {
                 mConnection.Connect(ServerName, ServerPort);
+                mPacket = mConnection.Packet;
             }
         }
 
@@ -1377,7 +1378,7 @@ namespace Keysight.ModularInstruments.Common.IO
                 // The expected byte count is the count × 4. For example, 256 ints means 1024
                 // bytes.
                 mConnection.ReadResponseHeader(numToRead * 4);
-                mConnection.ReadData(0, numToRead, data);
+                mConnection.ReadData(offset, numToRead, data);
                 mConnection.ReadDone();
             }
         }
@@ -1404,7 +1405,7 @@ namespace Keysight.ModularInstruments.Common.IO
                 mPacket.Send();
                 // Two bytes per element. For example, 50 shorts means 100 bytes.
                 mConnection.ReadResponseHeader(numToRead * 2);
-                mConnection.ReadData(0, numToRead, data);
+                mConnection.ReadData(offset, numToRead, data);
                 mConnection.ReadDone();
             }
         }
@@ -1520,7 +1521,7 @@ namespace Keysight.ModularInstruments.Common.IO
                 mPacket.Add(offset);
                 mPacket.Send();
                 mConnection.ReadResponseHeader(numToRead);
-                mConnection.ReadData(0, numToRead, data);
+                mConnection.ReadData(offset, numToRead, data);
                 mConnection.ReadDone();
             }
         }
@@ -1936,10 +1937,10 @@ namespace Keysight.ModularInstruments.Common.IO
                 mPacket.Add(length);
                 mPacket.Send();
                 // The 8-byte reply holds the job id at byte 0 and the status at byte 4. Both are
-                // taken from the packet buffer before ReadDone releases it.
+                // taken from the response packet before ReadDone releases it.
                 mConnection.ReadResponse(8);
-                jobId = mPacket.ToInt32(0);
-                int status = mPacket.ToInt32(4);
+                jobId = mConnection.Response.ToInt32(0);
+                int status = mConnection.Response.ToInt32(4);
                 mConnection.ReadDone();
                 return status;
             }
@@ -2033,11 +2034,11 @@ namespace Keysight.ModularInstruments.Common.IO
                 mPacket.Add(outEventType);
                 mPacket.Send();
                 // The 12-byte reply is status at byte 0, event type at byte 4 and job status at
-                // byte 8. All are read from the packet buffer before ReadDone.
+                // byte 8. All are read from the response packet before ReadDone.
                 mConnection.ReadResponse(12);
-                int status = mPacket.ToInt32(0);
-                outEventType = mPacket.ToInt32(4);
-                jobStatus = mPacket.ToInt32(8);
+                int status = mConnection.Response.ToInt32(0);
+                outEventType = mConnection.Response.ToInt32(4);
+                jobStatus = mConnection.Response.ToInt32(8);
                 mConnection.ReadDone();
                 return status;
             }

@@ -69,6 +69,28 @@ namespace VisaSocket.Tests
         }
 
         [Fact]
+        public void PageAlignedReadsFillFromTheOffset()
+        {
+            using var standIn = new StandIn();
+            using var session = standIn.Open(StandIn.First);
+            int[] ints = Enumerable.Range(1, 1500).ToArray();
+            session.MoveOut32(Bar0, 0x6000, ints.Length, ints);
+
+            Assert.Equal(ints, session.MoveIn32PageAligned(Bar0, 0x6000, ints.Length));
+            int[] intCopy = Enumerable.Repeat(-1, ints.Length + 3).ToArray();
+            session.MoveIn32PageAligned(Bar0, 0x6000, ints.Length, intCopy, 3);
+            Assert.Equal(new[] { -1, -1, -1 }.Concat(ints), intCopy);
+
+            short[] shortCopy = Enumerable.Repeat((short)-1, 2 + 2).ToArray();
+            session.MoveIn16PageAligned(Bar0, 0x6000, 2, shortCopy, 2);
+            Assert.Equal(new short[] { -1, -1, 1, 0 }, shortCopy);
+
+            byte[] byteCopy = Enumerable.Repeat((byte)0xEE, 1 + 4).ToArray();
+            session.MoveIn8PageAligned(Bar0, 0x6004, 4, byteCopy, 1);
+            Assert.Equal(new byte[] { 0xEE, 2, 0, 0, 0 }, byteCopy);
+        }
+
+        [Fact]
         public void MoveInToANullOrShortArrayThrowsBeforeSending()
         {
             using var standIn = new StandIn();
