@@ -249,8 +249,7 @@ namespace VisaSocket.Stubs
                     Unlock(session);
                     return null;
                 case Commands.Close:
-                    Unlock(session);
-                    mSessions.Remove(session.Id);
+                    End(session);
                     return new byte[1];
                 case Commands.GetSessionAttribute_String:
                     int attribute = args.ReadInt32();
@@ -392,13 +391,16 @@ namespace VisaSocket.Stubs
                 session.Module.ExclusiveHolder = 0;
         }
 
+        private void End(Session session)
+        {
+            Unlock(session);
+            mSessions.Remove(session.Id);
+        }
+
         private void EndSessions(Connection connection)
         {
             foreach (Session session in mSessions.Values.Where(s => s.Connection == connection).ToList())
-            {
-                Unlock(session);
-                mSessions.Remove(session.Id);
-            }
+                End(session);
         }
 
         /// <summary>
