@@ -40,8 +40,15 @@ namespace Keysight.ModularInstruments.Common.IO
     {
       if (mSocket != null && mSocket.Connected)
       {
-        Send(0, VisaSocketSession.VisaSocketCommands.Exit);
-        Thread.Sleep(100);
+        try
+        {
+          Send(0, VisaSocketSession.VisaSocketCommands.Exit);
+          Thread.Sleep(100);
+        }
+        catch (System.IO.IOException)
+        {
+          // The connection is lost already: there is no server to tell
+        }
         mSocket.Close();
       }
       mSocket = null;
@@ -102,7 +109,8 @@ namespace Keysight.ModularInstruments.Common.IO
             mPacket = new VisaSocketPacket(mSocket);
             mResponse = new VisaSocketPacket(mSocket);
 
-            // Start response reading from socket
+            // Start response reading from socket (the exit event may still be set by the reader of an earlier connection)
+            mExitEvent.Reset();
             mResponseServerThread = new Thread(this.ResponseServer)
             {
               IsBackground = true,
@@ -141,7 +149,14 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         if (mSocket != null && mSocket.Connected)
         {
-          Send(0, VisaSocketSession.VisaSocketCommands.Exit);
+          try
+          {
+            Send(0, VisaSocketSession.VisaSocketCommands.Exit);
+          }
+          catch (System.IO.IOException)
+          {
+            // The connection is lost already: there is no server to tell
+          }
           mSocket.Close();
         }
         if (mResponseServerThread != null)
@@ -223,7 +238,12 @@ namespace Keysight.ModularInstruments.Common.IO
     {
       // Wait until packet is available
       if (WaitHandle.WaitAny(mResponseAvailableEvents) == 0)
+      {
+        // The response thread ended: on the error it met, if any
+        if (mCachedInterruptException != null)
+          throw new System.IO.IOException(mCachedInterruptException.Message, mCachedInterruptException);
         throw new OperationCanceledException("Operation canceled (exit)");
+      }
       mResponseAvailableEvent.Reset();
       CheckResponse(expectedLength);
     }
@@ -231,7 +251,21 @@ namespace Keysight.ModularInstruments.Common.IO
     public void ReadResponse(int expectedLength)
     {
       ReadResponseHeader(expectedLength);
-      mResponse.ReadPayload();
+      ReadPayload();
+    }
+
+    // Reads the payload of the response; when that fails, the response thread still goes on (and ends on the broken connection)
+    private void ReadPayload()
+    {
+      try
+      {
+        mResponse.ReadPayload();
+      }
+      catch
+      {
+        ReadDone();
+        throw;
+      }
     }
 
     private void ResponseServer()
@@ -282,6 +316,8 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         mCachedInterruptException = ex;
       }
+      // No more responses are read: readers waiting for one get the exit event
+      mExitEvent.Set();
     }
 
     private void CheckResponse(int expectedLength)
@@ -290,7 +326,7 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         if (mResponse.Command == VisaSocketSession.VisaSocketCommands.Exception)
         {
-          mResponse.ReadPayload();
+          ReadPayload();
           ReadDone();
           throw new System.IO.IOException(mResponse.GetString(0));
         }
@@ -365,13 +401,26 @@ namespace Keysight.ModularInstruments.Common.IO
         throw new ArgumentOutOfRangeException("numToRead");
     }
 
+    // Blocking receive of at least one byte of a block. None means that the server closed the
+    // connection: the response thread is let go on (it then ends) and the read fails.
+    private int Receive(byte[] buffer, int offset, int size)
+    {
+      int received = mSocket.Receive(buffer, offset, size, SocketFlags.None);
+      if (received == 0)
+      {
+        ReadDone();
+        throw new System.IO.IOException("Connection closed by the VisaSocket server during a block read");
+      }
+      return received;
+    }
+
     public void ReadData(int offset, int numToRead, byte[] data)
     {
       CheckDataRange(offset, numToRead, data);
       int numBytesRead = 0;
       while (numBytesRead < numToRead)
       {
-        numBytesRead += mSocket.Receive(data, offset+numBytesRead, numToRead - numBytesRead, SocketFlags.None);
+        numBytesRead += Receive(data, offset+numBytesRead, numToRead - numBytesRead);
       }
     }
 
@@ -385,7 +434,7 @@ namespace Keysight.ModularInstruments.Common.IO
         // Make sure that number of bytes peeked is an even 16 bit multiple (to prevent crossing 16 bit boundaries in the middle)
         int peekSize = Math.Min(2 * (numToRead - numDataReceived), mBuffer.Length);
         // Blocking receive so loop is not required
-        numBytesInBuffer += mSocket.Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer, SocketFlags.None);
+        numBytesInBuffer += Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer);
         if (numBytesInBuffer < 2)
           continue;
         unsafe
@@ -429,7 +478,7 @@ namespace Keysight.ModularInstruments.Common.IO
         // Make sure that number of bytes peeked is an even 32 bit multiple (to prevent crossing 32 bit boundaries in the middle)
         int peekSize = Math.Min(4 * (numToRead - numDataReceived), mBuffer.Length);
         // Blocking receive so loop is not required
-        numBytesInBuffer += mSocket.Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer, SocketFlags.None);
+        numBytesInBuffer += Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer);
         if (numBytesInBuffer < 4)
           continue;
         unsafe
@@ -473,7 +522,7 @@ namespace Keysight.ModularInstruments.Common.IO
         // Make sure that number of bytes peeked is an even 64 bit multiple (to prevent crossing 64 bit boundaries in the middle)
         int peekSize = Math.Min(8 * (numToRead - numDataReceived), mBuffer.Length);
         // Blocking receive so loop is not required
-        numBytesInBuffer += mSocket.Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer, SocketFlags.None);
+        numBytesInBuffer += Receive(mBuffer, numBytesInBuffer, peekSize - numBytesInBuffer);
         if (numBytesInBuffer < 8)
           continue;
         unsafe

@@ -32,6 +32,9 @@ namespace Keysight.ModularInstruments.Common.IO
     private bool mIsBuildPacketComplete;
     private int mExpectedBytes;
     private int mReceivedBytes;
+    // Errors met by a send or receive (or by its callback), thrown by the sender or reader
+    private Exception mSendException;
+    private Exception mReceiveException;
     // Packet Layout
     public const byte VERSION = 1;
     private const int
@@ -394,9 +397,11 @@ namespace Keysight.ModularInstruments.Common.IO
         sent += sendLength;
         mSendComplete.Reset();
         SocketError errorStatus;
-        mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this);
-        if (WaitHandle.WaitAny(mSendEvents) == 0)
+        if (mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this) == null)
+          mSendException = new SocketException((int)errorStatus);
+        else if (WaitHandle.WaitAny(mSendEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mSendException);
         mBufferIndex = 0;
       }
     }
@@ -430,9 +435,11 @@ namespace Keysight.ModularInstruments.Common.IO
         sent += sendSize;
         mBufferIndex += sendLength;
         mSendComplete.Reset();
-        mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this);
-        if (WaitHandle.WaitAny(mSendEvents) == 0)
+        if (mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this) == null)
+          mSendException = new SocketException((int)errorStatus);
+        else if (WaitHandle.WaitAny(mSendEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mSendException);
         mBufferIndex = 0;
       }
     }
@@ -466,9 +473,11 @@ namespace Keysight.ModularInstruments.Common.IO
         sent += sendSize;
         mBufferIndex += sendLength;
         mSendComplete.Reset();
-        mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this);
-        if (WaitHandle.WaitAny(mSendEvents) == 0)
+        if (mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this) == null)
+          mSendException = new SocketException((int)errorStatus);
+        else if (WaitHandle.WaitAny(mSendEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mSendException);
         mBufferIndex = 0;
       }
     }
@@ -502,9 +511,11 @@ namespace Keysight.ModularInstruments.Common.IO
         sent += sendSize;
         mBufferIndex += sendLength;
         mSendComplete.Reset();
-        mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this);
-        if (WaitHandle.WaitAny(mSendEvents) == 0)
+        if (mSocket.BeginSend(mBuffer, 0, mBufferIndex, flags, out errorStatus, OnSent, this) == null)
+          mSendException = new SocketException((int)errorStatus);
+        else if (WaitHandle.WaitAny(mSendEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mSendException);
         mBufferIndex = 0;
       }
     }
@@ -514,9 +525,21 @@ namespace Keysight.ModularInstruments.Common.IO
       LastSequence = buffer[SEQUENCE_INDEX];
       mSendComplete.Reset();
       SocketError errorStatus;
-      mSocket.BeginSend(buffer, offset, length, flags, out errorStatus, OnSent, this);
-      if (WaitHandle.WaitAny(mSendEvents) == 0)
+      if (mSocket.BeginSend(buffer, offset, length, flags, out errorStatus, OnSent, this) == null)
+        mSendException = new SocketException((int)errorStatus);
+      else if (WaitHandle.WaitAny(mSendEvents) == 0)
         throw new OperationCanceledException("Operation canceled (exit)");
+      ThrowIfFailed(ref mSendException);
+    }
+
+    /// <summary>
+    /// Throws, as an IOException, the error that a send or receive met, and clears it
+    /// </summary>
+    private static void ThrowIfFailed(ref Exception error)
+    {
+      Exception exception = Interlocked.Exchange(ref error, null);
+      if (exception != null)
+        throw new IOException("Connection to the VisaSocket server failed: " + exception.Message, exception);
     }
 
     /// <summary>
@@ -531,8 +554,15 @@ namespace Keysight.ModularInstruments.Common.IO
           mSocket.EndSend(result);
           mSendComplete.Set();
         }
+        else
+          throw new SocketException((int)SocketError.NotConnected);
       }
-      catch { }
+      catch (Exception ex)
+      {
+        // The sender waits for mSendComplete and then throws this
+        mSendException = ex;
+        mSendComplete.Set();
+      }
     }
 
     public bool ReadPacket()
@@ -550,6 +580,7 @@ namespace Keysight.ModularInstruments.Common.IO
         mSocket.BeginReceive(mBuffer, 0, PAYLOAD_INDEX, SocketFlags.None, OnReceivedHeader, this);
         if (WaitHandle.WaitAny(mReceiveEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mReceiveException);
         if (Version != VERSION)
         {
           // Need a delay here due to strange behavior in .NET 4 and later versions where to stack gets corrupted
@@ -573,9 +604,12 @@ namespace Keysight.ModularInstruments.Common.IO
         mReceivedBytes = 0;
         mReceiveComplete.Reset();
         SocketError errorStatus;
-        mSocket.BeginReceive(mBuffer, PAYLOAD_INDEX, length, SocketFlags.None, out errorStatus, OnReceivedPayload, this);
-        if (WaitHandle.WaitAny(mReceiveEvents) == 0)
+        if (mSocket.BeginReceive(mBuffer, PAYLOAD_INDEX, length, SocketFlags.None, out errorStatus, OnReceivedPayload, this) == null)
+          mReceiveException = new SocketException((int)errorStatus);
+        else if (WaitHandle.WaitAny(mReceiveEvents) == 0)
           throw new OperationCanceledException("Operation canceled (exit)");
+        ThrowIfFailed(ref mReceiveException);
+        return true;
       }
       return false;
     }
@@ -589,19 +623,31 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         if (mSocket != null && mSocket.Connected)
         {
-          mReceivedBytes += mSocket.EndReceive(result);
+          int received = mSocket.EndReceive(result);
+          // No bytes: the server closed the connection before the packet was complete
+          if (received == 0)
+            throw new IOException("Connection closed by the VisaSocket server");
+          mReceivedBytes += received;
           if (mReceivedBytes < mExpectedBytes)
           {
             SocketError errorStatus;
-            mSocket.BeginReceive(mBuffer, mReceivedBytes, mExpectedBytes-mReceivedBytes, SocketFlags.None, out errorStatus, OnReceivedHeader, this);
+            if (mSocket.BeginReceive(mBuffer, mReceivedBytes, mExpectedBytes-mReceivedBytes, SocketFlags.None, out errorStatus, OnReceivedHeader, this) == null)
+              throw new SocketException((int)errorStatus);
           }
           else
           {
             mReceiveComplete.Set();
           }
         }
+        else
+          throw new SocketException((int)SocketError.NotConnected);
       }
-      catch { }
+      catch (Exception ex)
+      {
+        // The reader waits for mReceiveComplete and then throws this
+        mReceiveException = ex;
+        mReceiveComplete.Set();
+      }
     }
 
     private void OnReceivedPayload(IAsyncResult result)
@@ -610,19 +656,31 @@ namespace Keysight.ModularInstruments.Common.IO
       {
         if (mSocket != null && mSocket.Connected)
         {
-          mReceivedBytes += mSocket.EndReceive(result);
+          int received = mSocket.EndReceive(result);
+          // No bytes: the server closed the connection before the packet was complete
+          if (received == 0)
+            throw new IOException("Connection closed by the VisaSocket server");
+          mReceivedBytes += received;
           if (mReceivedBytes < mExpectedBytes)
           {
             SocketError errorStatus;
-            mSocket.BeginReceive(mBuffer, PAYLOAD_INDEX+mReceivedBytes, mExpectedBytes - mReceivedBytes, SocketFlags.None, out errorStatus, OnReceivedPayload, this);
+            if (mSocket.BeginReceive(mBuffer, PAYLOAD_INDEX+mReceivedBytes, mExpectedBytes - mReceivedBytes, SocketFlags.None, out errorStatus, OnReceivedPayload, this) == null)
+              throw new SocketException((int)errorStatus);
           }
           else
           {
             mReceiveComplete.Set();
           }
         }
+        else
+          throw new SocketException((int)SocketError.NotConnected);
       }
-      catch { }
+      catch (Exception ex)
+      {
+        // The reader waits for mReceiveComplete and then throws this
+        mReceiveException = ex;
+        mReceiveComplete.Set();
+      }
     }
   }
 }

@@ -568,7 +568,8 @@ namespace Keysight.ModularInstruments.Common.IO
             }
             catch
             {
-                // Discard any error
+                // Discard any error, but no longer count this session on the connection
+                mConnection.Unregister(this);
             }
             // The connection may be shared with other sessions and is disposed only once none
             // remain registered on it.
@@ -869,9 +870,9 @@ namespace Keysight.ModularInstruments.Common.IO
         {
             lock (mIoResource)
             {
-                // Delegates are compared by reference. A handler other than the installed one is
-                // ignored, and nothing is sent to the server.
-                if ((object)mEventHandler == (object)eventHandler)
+                // Delegates are compared by target and method, so a handler passed again as the same
+                // method group matches. Any other handler is ignored, and nothing is sent to the server.
+                if (mEventHandler == eventHandler)
                 {
                     mEventHandler = null;
                     mPacket.Start(SessionID, VisaSocketCommands.UninstallHandler);

@@ -86,8 +86,7 @@ namespace VisaSocket.Stubs
         }
 
         /// <summary>
-        /// Stops accepting connections. Open connections end when their clients close them: the
-        /// client's receive loop does not expect the server to close first.
+        /// Stops accepting connections. Open connections end when their clients close them.
         /// </summary>
         public void Dispose()
         {

@@ -1,5 +1,7 @@
 namespace VisaSocket.Tests
 {
+    using System;
+    using System.IO;
     using System.Net;
     using System.Net.Sockets;
     using Keysight.ModularInstruments.Common.IO;
@@ -51,6 +53,63 @@ namespace VisaSocket.Tests
             listener.Stop();
 
             Assert.Throws<SocketException>(() => new VisaSocketSession(AddressSpace.PxiBar0, 0x430, "localhost", port, true));
+        }
+
+        [Fact]
+        public void ReadPacketReportsAPacketReadWithItsPayload()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sender.Connect((IPEndPoint)listener.LocalEndpoint);
+            using Socket receiver = listener.AcceptSocket();
+            listener.Stop();
+
+            var packet = new VisaSocketPacket(sender);
+            packet.Start(7, VisaSocketSession.VisaSocketCommands.FindResources);
+            packet.Add("PXI?*INSTR");
+            packet.Send();
+            var received = new VisaSocketPacket(receiver);
+            Assert.True(received.ReadPacket());
+            Assert.Equal(7, received.SessionID);
+            Assert.Equal("PXI?*INSTR", received.GetString(0));
+        }
+
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        public void ADroppedConnectionFailsTheCallsInsteadOfHanging(bool reset, bool whileSending)
+        {
+            using var server = new DroppingServer(null, reset);
+            using var session = new VisaSocketSession(AddressSpace.PxiBar0, 0x430, "localhost", server.Port, true);
+            Action call = whileSending
+                ? () => session.MoveOut8(StandIn.Bar0, 0, 1 << 25, new byte[1 << 25])
+                : () => session.FindResources("PXI?*INSTR");
+
+            Assert.IsType<IOException>(DroppingServer.Bounded(call));
+            // On a reset connection a request with no reply fails in its send.
+            if (reset)
+                Assert.IsType<IOException>(DroppingServer.Bounded(() => session.Out32(StandIn.Bar0, 0, 1)));
+        }
+
+        [Theory]
+        [InlineData("FindResources")]
+        [InlineData("MoveIn8")]
+        [InlineData("MoveIn16")]
+        public void AReplyCutShortThrowsAndTheNextCallDoesNotHang(string call)
+        {
+            using var server = new DroppingServer(call == "MoveIn16" ? 16 : 8);
+            using var session = new VisaSocketSession(AddressSpace.PxiBar0, 0x430, "localhost", server.Port, true);
+            Action cutShort = call switch
+            {
+                "FindResources" => () => session.FindResources("PXI?*INSTR"),
+                "MoveIn8" => () => session.MoveIn8(StandIn.Bar0, 0, 8),
+                _ => () => session.MoveIn16(StandIn.Bar0, 0, new short[8], 8),
+            };
+
+            Assert.IsType<IOException>(DroppingServer.Bounded(cutShort));
+            Assert.IsType<IOException>(DroppingServer.Bounded(() => session.In32(StandIn.Bar0, 0)));
         }
     }
 }

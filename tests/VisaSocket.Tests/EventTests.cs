@@ -23,13 +23,14 @@ namespace VisaSocket.Tests
             using var standIn = new StandIn();
             using var session = standIn.Open(StandIn.First);
             var calls = new BlockingCollection<int[]>();
-            AgVisa32.viEventHandler handler = (vi, eventType, context, userHandle) =>
+            // Passed as a method group: each pass makes a new delegate of the same method.
+            int Handler(int vi, int eventType, int context, int userHandle)
             {
                 calls.Add(new[] { vi, eventType, context, userHandle });
                 return 0;
-            };
+            }
 
-            session.InstallHandler(VisaEvents.PxiInterrupt, handler, 77);
+            session.InstallHandler(VisaEvents.PxiInterrupt, Handler, 77);
             session.EnableEvent(VisaEvents.PxiInterrupt, EventMechanism.Handler);
             session.Out32(Bar0, InterruptRegister, 5);
             int[] call;
@@ -42,7 +43,7 @@ namespace VisaSocket.Tests
             Assert.False(calls.TryTake(out call, 300));
 
             session.EnableEvent(VisaEvents.PxiInterrupt, EventMechanism.Handler);
-            session.UninstallHandler(VisaEvents.PxiInterrupt, handler, 77);
+            session.UninstallHandler(VisaEvents.PxiInterrupt, Handler, 77);
             session.Out32(Bar0, InterruptRegister, 7);
             session.In32(Bar0, InterruptRegister);
             Assert.False(calls.TryTake(out call, 300));
