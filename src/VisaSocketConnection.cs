@@ -99,7 +99,7 @@ namespace Keysight.ModularInstruments.Common.IO
             mRemoteEndPoint = new IPEndPoint(ipaddress, ServerPort);
             mSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             mSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            mSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, NoDelay);
+            mSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, NoDelay);
 
             // Connect to the remote host
             mSocket.Connect(mRemoteEndPoint);
