@@ -19,7 +19,7 @@ namespace Keysight.ModularInstruments.Common.IO
     protected VisaSocketPacket mResponse;
     private IPEndPoint mRemoteEndPoint;
     private Thread mResponseServerThread;
-    private Exception mCachedInterruptException;
+    private Exception mResponseServerException;
     private readonly ManualResetEvent mExitEvent = new ManualResetEvent(false);
     private readonly ManualResetEvent mResponseAvailableEvent = new ManualResetEvent(false);
     private readonly ManualResetEvent mResponseCompleteEvent = new ManualResetEvent(false);
@@ -240,8 +240,8 @@ namespace Keysight.ModularInstruments.Common.IO
       if (WaitHandle.WaitAny(mResponseAvailableEvents) == 0)
       {
         // The response thread ended: on the error it met, if any
-        if (mCachedInterruptException != null)
-          throw new System.IO.IOException(mCachedInterruptException.Message, mCachedInterruptException);
+        if (mResponseServerException != null)
+          throw new System.IO.IOException(mResponseServerException.Message, mResponseServerException);
         throw new OperationCanceledException("Operation canceled (exit)");
       }
       mResponseAvailableEvent.Reset();
@@ -314,7 +314,7 @@ namespace Keysight.ModularInstruments.Common.IO
       }
       catch(Exception ex)
       {
-        mCachedInterruptException = ex;
+        mResponseServerException = ex;
       }
       // No more responses are read: readers waiting for one get the exit event
       mExitEvent.Set();
