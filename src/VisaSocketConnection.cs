@@ -283,14 +283,14 @@ namespace Keysight.ModularInstruments.Common.IO
               // and to be sure that time-consuming firing of an invalid event handler
               // does not block read or write activity
               mResponse.ReadPayload();
-              int handle = mResponse.ToInt32(0);
+              int userHandle = mResponse.ToInt32(0);
               int eventType = mResponse.ToInt32(4);
               int context = mResponse.ToInt32(8);
 
               VisaSocketSession session;
               if (mSharedSessions.TryGetValue(mResponse.SessionID, out session))
               {
-                ThreadPool.QueueUserWorkItem(session.FireEventHandler, new object[] {eventType, context, handle});
+                ThreadPool.QueueUserWorkItem(session.FireEventHandler, new object[] {eventType, context, userHandle});
               }
             }
           }

@@ -529,18 +529,18 @@ namespace Keysight.ModularInstruments.Common.IO
                     // handle interrupt
                     object[] arr = (object[])args;
                     // The arguments must be an object array of three boxed ints: event type,
-                    // context and job id. Any other shape throws here, and that exception is
+                    // context and user handle. Any other shape throws here, and that exception is
                     // cached like a handler failure.
                     int eventType = (int)arr[0];
                     int context = (int)arr[1];
-                    int jobId = (int)arr[2];
-                    mEventHandler(SessionID, eventType, context, jobId);
+                    int userHandle = (int)arr[2];
+                    mEventHandler(SessionID, eventType, context, userHandle);
                 }
-                catch (Exception exeption)
+                catch (Exception exception)
                 {
                     // The exception is stored, not rethrown, so a failing handler does not
                     // propagate into whatever code dispatched the interrupt.
-                    mCachedInterruptException = exeption;
+                    mCachedInterruptException = exception;
                 }
             }
         }
