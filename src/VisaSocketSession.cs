@@ -15,13 +15,13 @@ namespace Keysight.ModularInstruments.Common.IO
         #region --- Private data ---
 
         // session attribute codes
-        private const int AttrSoftwareTriggerBusNumber = 1073676810;
-        private const int AttrDmaEnabled = 1073676318;
-        private const int AttrSourceIncrement = 1073676352;
-        private const int AttrDestinationIncrement = 1073676353;
-        private const int AttrReadThreshold = 268370004;
-        private const int AttrWriteThreshold = 268370005;
-        private const int AttrDmaChannel = 268370007;
+        private const int AttrSoftwareTriggerBusNumber = 0x3FFF020A;
+        private const int AttrDmaEnabled = 0x3FFF001E;
+        private const int AttrSourceIncrement = 0x3FFF0040;
+        private const int AttrDestinationIncrement = 0x3FFF0041;
+        private const int AttrReadThreshold = 0x0FFF0054;
+        private const int AttrWriteThreshold = 0x0FFF0055;
+        private const int AttrDmaChannel = 0x0FFF0057;
 
         /// <summary>
         /// Actual timeout using for Read in milliseconds

@@ -27,7 +27,7 @@ namespace VisaSocket.Stubs
         public const short InterruptSpace = (short)AddressSpace.PxiBar0;
         public const int InterruptRegister = 0x200;
 
-        private const int AttrSoftwareTriggerBusNumber = 1073676810;
+        private const int AttrSoftwareTriggerBusNumber = 0x3FFF020A;
         private const int HeaderSize = 12;
 
         private readonly object mState = new object();
