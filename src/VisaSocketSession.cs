@@ -664,13 +664,12 @@ namespace Keysight.ModularInstruments.Common.IO
                 // create packet
                 mConnection.Send(0, VisaSocketCommands.FindResources, filter);
                 // The whole result comes back as one string.
-                string packet = mConnection.ReadString();
+                string reply = mConnection.ReadString();
                 // process response  
-                char[] c = new char[] { ',', ';' };
 
                 // Entries may be separated by commas or semicolons, and empty entries are dropped.
                 // For example, "A,,B;C" yields A, B, C, and an empty reply yields an empty list.
-                string[] resources = packet.Split(c, StringSplitOptions.RemoveEmptyEntries);
+                string[] resources = reply.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 List<string> lst = new List<string>();
                 foreach (string r in resources)
                 {
