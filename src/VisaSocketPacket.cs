@@ -55,9 +55,8 @@ namespace Keysight.ModularInstruments.Common.IO
     {
       lock (mIdResource)
       {
-        byte id = mNextId;
+        mId = mNextId;
         mNextId = unchecked((byte)(mNextId + 1));
-        mId = id;
       }
       mSocket = socket;
       mDefaultBuffer = new byte[defaultBufferSize];
