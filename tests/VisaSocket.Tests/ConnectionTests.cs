@@ -8,7 +8,7 @@ namespace VisaSocket.Tests
     using Xunit;
 
     /// <summary>
-    /// Connecting, reconnecting and disposing (job 1).
+    /// Connecting, reconnecting and disposing.
     /// </summary>
     public class ConnectionTests
     {

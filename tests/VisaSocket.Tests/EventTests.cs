@@ -9,7 +9,7 @@ namespace VisaSocket.Tests
     using Xunit;
 
     /// <summary>
-    /// Events and peer-to-peer transfers (jobs 9 and 10).
+    /// Events and peer-to-peer transfers.
     /// </summary>
     public class EventTests
     {

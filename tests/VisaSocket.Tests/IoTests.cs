@@ -6,7 +6,7 @@ namespace VisaSocket.Tests
     using Xunit;
 
     /// <summary>
-    /// Register I/O, block moves and the memory map (jobs 6, 7 and 8).
+    /// Register I/O, block moves and the memory map.
     /// </summary>
     public class IoTests
     {

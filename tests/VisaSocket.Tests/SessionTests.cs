@@ -6,7 +6,7 @@ namespace VisaSocket.Tests
     using Xunit;
 
     /// <summary>
-    /// Finding, opening, locking, attributes and shared sessions (jobs 2, 3, 4, 5 and 11).
+    /// Finding, opening, locking, attributes and shared sessions.
     /// </summary>
     public class SessionTests
     {
