@@ -398,9 +398,9 @@ namespace Keysight.ModularInstruments.Common.IO
         /// <param name="slotNumberRegisterAddress">Register of the slot number.</param>
         /// <param name="serverName">Name of the computer with the VisaSocketServer running.</param>
         /// <param name="serverPort">Server's socket port (Use 0 for default port):
-        /// <param name="noDelay">Set noDelay flag.</param>
         /// port = 5034 for visa32.dll
-        /// port = 5035 for visa64.dll.
+        /// port = 5035 for visa64.dll.</param>
+        /// <param name="noDelay">Set noDelay flag.</param>
         public VisaSocketSession(AddressSpace slotNumberAddressSpace, short slotNumberRegisterAddress, 
                                     string serverName, int serverPort, bool noDelay)
         {
