@@ -666,7 +666,6 @@ namespace Keysight.ModularInstruments.Common.IO
                 // The whole result comes back as one string.
                 string reply = mConnection.ReadString();
                 // process response  
-
                 // Entries may be separated by commas or semicolons, and empty entries are dropped.
                 // For example, "A,,B;C" yields A, B, C, and an empty reply yields an empty list.
                 string[] resources = reply.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
